@@ -8,6 +8,8 @@ using MelonLoader;
 using UnityEngine;
 using HVR = Il2CppHurricaneVR.Framework.Core.Grabbers.HVRHandGrabber;
 
+[assembly: MelonInfo(typeof(MakimaBang.Core), "MakimaBang", "1.0.0", "MakimaBang")]
+
 namespace MakimaBang
 {
     /// <summary>
@@ -615,6 +617,8 @@ namespace MakimaBang
                 catch { continue; }
                 var go = enemy.gameObject;
                 if (go == null || !go.activeInHierarchy) continue;
+                // The player's own rig carries health too and is never a target.
+                if (IsPlayer(enemy.transform)) continue;
                 // The aim point is the upper chest, or 1 m above the root when there is none.
                 Vector3 p = enemy.upperChest != null ? enemy.upperChest.transform.position : enemy.transform.position + Vector3.up;
                 Vector3 to = p - origin;

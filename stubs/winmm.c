@@ -1,0 +1,55 @@
+/* Stand-in for Windows' winmm.dll on Linux, not a sound device: mciSendString understands the MCI
+   command strings that the mod's Mci class sends and plays nothing. Built by gcc as
+   libwinmm.dll.so, the name .NET on Linux loads for DllImport("winmm.dll"). */
+#include <stdio.h>
+#include <string.h>
+
+#define MCIERR_UNRECOGNIZED_COMMAND 261
+#define MCIERR_INVALID_DEVICE_NAME 263
+#define MCIERR_FILE_NOT_FOUND 275
+#define MCIERR_DUPLICATE_ALIAS 289
+#define MCIERR_INVALID_FILE 296
+#define MCIERR_OUT_OF_MEMORY 264
+
+static char aliases[8][64];
+
+static int find(const char *alias)
+{
+    for (int i = 0; i < 8; i++)
+        if (aliases[i][0] && strcmp(aliases[i], alias) == 0) return i;
+    return -1;
+}
+
+/* A file opens only if it exists and starts as a RIFF/WAVE file. */
+static int open_wave(const char *path, const char *alias)
+{
+    char head[12];
+    FILE *f = fopen(path, "rb");
+    if (!f) return MCIERR_FILE_NOT_FOUND;
+    size_t n = fread(head, 1, sizeof head, f);
+    fclose(f);
+    if (n < 12 || memcmp(head, "RIFF", 4) != 0 || memcmp(head + 8, "WAVE", 4) != 0) return MCIERR_INVALID_FILE;
+    if (find(alias) >= 0) return MCIERR_DUPLICATE_ALIAS;
+    for (int i = 0; i < 8; i++)
+        if (!aliases[i][0]) { snprintf(aliases[i], sizeof aliases[i], "%s", alias); return 0; }
+    return MCIERR_OUT_OF_MEMORY;
+}
+
+int mciSendString(const char *command, char *ret, unsigned ret_len, void *callback)
+{
+    char path[4096], alias[64];
+    int volume, slot;
+    (void)callback;
+    if (ret && ret_len) ret[0] = 0;
+    if (sscanf(command, "open \"%4095[^\"]\" type waveaudio alias %63s", path, alias) == 2)
+        return open_wave(path, alias);
+    if (sscanf(command, "setaudio %63s volume to %d", alias, &volume) == 2 ||
+        sscanf(command, "play %63s from 0", alias) == 1 ||
+        sscanf(command, "close %63s", alias) == 1)
+    {
+        if ((slot = find(alias)) < 0) return MCIERR_INVALID_DEVICE_NAME;
+        if (strncmp(command, "close", 5) == 0) aliases[slot][0] = 0;
+        return 0;
+    }
+    return MCIERR_UNRECOGNIZED_COMMAND;
+}
