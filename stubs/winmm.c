@@ -1,5 +1,6 @@
 /* Stand-in for Windows' winmm.dll on Linux, not a sound device: mciSendString understands the MCI
-   command strings that the mod's Mci class sends and plays nothing. Built by gcc as
+   command strings that the mod's Mci class sends and, in place of sound, writes each command it
+   carries out to standard error. Built by gcc as
    libwinmm.dll.so, the name .NET on Linux loads for DllImport("winmm.dll"). */
 #include <stdio.h>
 #include <string.h>
@@ -42,13 +43,18 @@ int mciSendString(const char *command, char *ret, unsigned ret_len, void *callba
     (void)callback;
     if (ret && ret_len) ret[0] = 0;
     if (sscanf(command, "open \"%4095[^\"]\" type waveaudio alias %63s", path, alias) == 2)
-        return open_wave(path, alias);
+    {
+        int err = open_wave(path, alias);
+        if (!err) fprintf(stderr, "winmm: %s\n", command);
+        return err;
+    }
     if (sscanf(command, "setaudio %63s volume to %d", alias, &volume) == 2 ||
         sscanf(command, "play %63s from 0", alias) == 1 ||
         sscanf(command, "close %63s", alias) == 1)
     {
         if ((slot = find(alias)) < 0) return MCIERR_INVALID_DEVICE_NAME;
         if (strncmp(command, "close", 5) == 0) aliases[slot][0] = 0;
+        fprintf(stderr, "winmm: %s\n", command);
         return 0;
     }
     return MCIERR_UNRECOGNIZED_COMMAND;
