@@ -279,15 +279,13 @@ namespace UnityEngine
     {
         // The shaders that the engine's build carries; any other name is not found.
         private static readonly string[] builtIn = { "Sprites/Default" };
-        public string name;
-        public static Shader Find(string name) => builtIn.Contains(name) ? new Shader { name = name } : null;
+        public static Shader Find(string name) => builtIn.Contains(name) ? new Shader() : null;
     }
 
     public sealed class Material : Object
     {
-        public Shader shader;
         public Color color = new Color(1f, 1f, 1f, 1f);
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { }
     }
 
     public class Renderer : Component
