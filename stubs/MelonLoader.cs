@@ -54,16 +54,12 @@ namespace MelonLoader
             }
         }
 
-        // A value the file already holds wins over the default; one that does not parse is dropped.
+        // A value the file already holds wins over the default.
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name, string description)
         {
             var entry = new MelonPreferences_Entry<T> { Value = default_value };
-            try
-            {
-                if (_saved.TryGetValue(identifier, out var text))
-                    entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
-            }
-            catch (FormatException) { }
+            if (_saved.TryGetValue(identifier, out var text))
+                entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
             _entries.Add((identifier, () => entry.Value));
             return entry;
         }

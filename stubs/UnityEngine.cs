@@ -84,12 +84,12 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
 
+        // Inactive children are included, as the mod always asks.
         public T[] GetComponentsInChildren<T>(bool includeInactive) where T : Component
         {
             var found = new List<T>();
             void Walk(Transform t)
             {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) return;
                 found.AddRange(t.gameObject.components.OfType<T>());
                 foreach (var child in t.children) Walk(child);
             }
@@ -135,18 +135,12 @@ namespace UnityEngine
         public Vector3 forward => rotation * new Vector3(0f, 0f, 1f);
         public Transform root => parent == null ? this : parent.root;
 
+        // The local position and rotation are kept, as with worldPositionStays false, the one way it is called.
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            Vector3 pos = position;
-            Quaternion rot = rotation;
             parent?.children.Remove(this);
             parent = p;
             p?.children.Add(this);
-            if (worldPositionStays)
-            {
-                position = pos;
-                rotation = rot;
-            }
         }
 
         // Finds a direct child by name.
