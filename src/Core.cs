@@ -40,6 +40,7 @@ namespace MakimaBang
 
         private GameObject _flash;
         private Material _flashMat;
+        private int _flashId;
 
         private static MelonPreferences_Category _prefs;
         private static MelonPreferences_Entry<float> _cone;
@@ -135,6 +136,9 @@ namespace MakimaBang
                 // The search repeats each frame until the pose manager is found. Without it,
                 // gestures only set flags.
                 try { _poser = UnityEngine.Object.FindObjectOfType<HandPosingManager>(); } catch {}
+                // A grip already held when it turns up saves its pose and builds the gun pose now.
+                if (_poser != null && _leftGesture) StartGesture(true);
+                if (_poser != null && _rightGesture) StartGesture(false);
             }
 
             if (gripLeft && !_wasGripLeft) StartGesture(true);
@@ -495,8 +499,8 @@ namespace MakimaBang
                     quad.transform.localPosition = new Vector3(0f, 0f, 0.25f);
                     quad.transform.localRotation = Quaternion.identity;
                     _flashMat = new Material(shader);
-                    // The flash starts fully transparent. FlickerRoutine alone drives its alpha
-                    // and hides it at the end.
+                    // The flash starts fully transparent. The newest FlickerRoutine alone drives
+                    // its alpha and hides it at the end.
                     _flashMat.color = new Color(0.28f, 0f, 0f, 0f);
                     quad.GetComponent<Renderer>().material = _flashMat;
                     _flash = quad;
@@ -509,17 +513,19 @@ namespace MakimaBang
                 float half = 0.5f * Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad);
                 _flash.transform.localScale = new Vector3(half * cam.aspect * CleanRadius, half * CleanRadius, 1f);
                 _flash.SetActive(true);
-                MelonCoroutines.Start(FlickerRoutine());
+                MelonCoroutines.Start(FlickerRoutine(++_flashId));
             }
             catch (Exception e) { Write("flicker failed " + e.Message); }
         }
 
-        private System.Collections.IEnumerator FlickerRoutine()
+        private System.Collections.IEnumerator FlickerRoutine(int id)
         {
             const float dur = 0.34f;
             float t = 0f;
             while (_flashMat != null && t < dur)
             {
+                // A newer flash has taken over the shared overlay, so this one stops touching it.
+                if (id != _flashId) yield break;
                 t += Time.unscaledDeltaTime;
                 float life = Mathf.Clamp01(t / dur);
                 // The pulse oscillates at 95 rad/s, about 15 Hz. Peak alpha is 0.5 at the start
@@ -564,7 +570,12 @@ namespace MakimaBang
                 mat.color = c;
                 yield return null;
             }
-            if (go != null) UnityEngine.Object.Destroy(go);
+            if (go != null)
+            {
+                // The material was made for this glob alone and is not freed with it.
+                UnityEngine.Object.Destroy(go.GetComponent<Renderer>().material);
+                UnityEngine.Object.Destroy(go);
+            }
         }
 
         private static bool IsPlayer(Transform t)
