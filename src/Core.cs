@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using Il2Cpp;
 using Il2CppActiveRagdoll;
+using Il2CppDinoFracture;
+using Il2CppHurricaneVR.Framework.Core.Grabbers;
+using Il2CppHurricaneVR.Framework.Shared;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
 using UnityEngine;
-using HVR = Il2CppHurricaneVR.Framework.Core.Grabbers.HVRHandGrabber;
 
 [assembly: MelonInfo(typeof(MakimaBang.Core), "MakimaBang", "1.0.0", "MakimaBang")]
 
@@ -34,7 +36,7 @@ namespace MakimaBang
         private bool _wasBRight;
 
         private bool _soundReady;
-        private HVR[] _hands;
+        private HVRHandGrabber[] _hands;
         private float _poseTimer;
         private float _lastShot;
 
@@ -111,7 +113,7 @@ namespace MakimaBang
                 }
             }
 
-            var inputs = Il2Cpp.PlayerStaticReferences.hexaInputs;
+            var inputs = PlayerStaticReferences.hexaInputs;
             if (inputs == null)
             {
                 return;
@@ -182,13 +184,13 @@ namespace MakimaBang
             _wasBRight = bRight;
         }
 
-        private static bool BDown(Il2CppHurricaneVR.Framework.Shared.HVRController c)
+        private static bool BDown(HVRController c)
         {
             try
             {
                 // On Vive controllers the trackpad or menu button counts as B. If this branch
                 // throws, the secondary button is checked instead.
-                if (c.ControllerType == Il2CppHurricaneVR.Framework.Shared.HVRControllerType.Vive)
+                if (c.ControllerType == HVRControllerType.Vive)
                 {
                     return c.TrackpadButtonState.Active || c.MenuButtonState.Active;
                 }
@@ -205,7 +207,7 @@ namespace MakimaBang
                 // Grabbers are searched once per scene and the result is cached. OnSceneWasLoaded
                 // clears it. If the search throws, the hands count as not busy and the search is
                 // retried next call.
-                try { _hands = UnityEngine.Object.FindObjectsOfType<HVR>(); }
+                try { _hands = UnityEngine.Object.FindObjectsOfType<HVRHandGrabber>(); }
                 catch { return false; }
             }
             if (_hands == null) return false;
@@ -266,7 +268,7 @@ namespace MakimaBang
             Write("gesture off " + (left ? "left" : "right"));
         }
 
-        private void Shoot(Il2CppHurricaneVR.Framework.Shared.HVRController c)
+        private void Shoot(HVRController c)
         {
             float now = Time.realtimeSinceStartup;
             // Real time is used, so the cooldown is unaffected by time scale.
@@ -347,7 +349,7 @@ namespace MakimaBang
                                     if (bodies[b] != null) brokenBodies.Add(bodies[b]);
                                 }
                             }
-                            var fracs = cut.GetComponentInParent<Il2CppDinoFracture.TransferJointsOnFractureCustom>();
+                            var fracs = cut.GetComponentInParent<TransferJointsOnFractureCustom>();
                             if (fracs != null) fracs.DistanceTolerance = 0f;
                             // The chunk root is the cut's grandparent when one exists, otherwise
                             // the cut itself. PushChunks looks for a child named "Chunks" under
@@ -724,9 +726,9 @@ namespace MakimaBang
             return pose;
         }
 
-        private static Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<HandPoseScriptableObject.FingerPoseInfo> Fingers(bool left, HandPoseScriptableObject.FingerPoseInfo[] src, bool gun)
+        private static Il2CppStructArray<HandPoseScriptableObject.FingerPoseInfo> Fingers(bool left, HandPoseScriptableObject.FingerPoseInfo[] src, bool gun)
         {
-            var arr = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<HandPoseScriptableObject.FingerPoseInfo>(src.Length);
+            var arr = new Il2CppStructArray<HandPoseScriptableObject.FingerPoseInfo>(src.Length);
             for (int i = 0; i < src.Length; i++)
             {
                 var f = Mirror(src[i], left);
