@@ -349,8 +349,8 @@ namespace MakimaBang
                                     if (bodies[b] != null) brokenBodies.Add(bodies[b]);
                                 }
                             }
-                            var fracs = cut.GetComponentInParent<TransferJointsOnFractureCustom>();
-                            if (fracs != null) fracs.DistanceTolerance = 0f;
+                            var transfer = cut.GetComponentInParent<TransferJointsOnFractureCustom>();
+                            if (transfer != null) transfer.DistanceTolerance = 0f;
                             // The chunk root is the cut's grandparent when one exists, otherwise
                             // the cut itself. PushChunks looks for a child named "Chunks" under
                             // it. The Contains check keeps a shared root from being pushed twice.
@@ -425,8 +425,8 @@ namespace MakimaBang
                 {
                     var body = bodies[i];
                     if (body == null || body.isKinematic) continue;
-                    float kind = broken != null && broken.Contains(body) ? 1f : 0.4f;
-                    body.AddForce(impulse * kind, ForceMode.VelocityChange);
+                    float share = broken != null && broken.Contains(body) ? 1f : 0.4f;
+                    body.AddForce(impulse * share, ForceMode.VelocityChange);
                     applied++;
                 }
                 Write("push rbs=" + bodies.Length + " applied=" + applied);
@@ -512,8 +512,8 @@ namespace MakimaBang
                 // at the quad's 0.25 m distance: 0.25 × 2 × tan(fov/2). At 60° that is about
                 // 0.289, and ×1.4 gives 0.404, so the unit quad overfills the view.
                 float fov = cam.fieldOfView > 1f ? cam.fieldOfView : 60f;
-                float half = 0.5f * Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad);
-                _flash.transform.localScale = new Vector3(half * cam.aspect * CleanRadius, half * CleanRadius, 1f);
+                float height = 0.5f * Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad);
+                _flash.transform.localScale = new Vector3(height * cam.aspect * CleanRadius, height * CleanRadius, 1f);
                 _flash.SetActive(true);
                 MelonCoroutines.Start(FlickerRoutine(++_flashId));
             }
