@@ -513,7 +513,7 @@ namespace MakimaBang
                 // 0.289, and ×1.4 gives 0.404, so the unit quad overfills the view.
                 float fov = cam.fieldOfView > 1f ? cam.fieldOfView : 60f;
                 float height = 0.5f * Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad);
-                _flash.transform.localScale = new Vector3(height * cam.aspect * CleanRadius, height * CleanRadius, 1f);
+                _flash.transform.localScale = new Vector3(height * cam.aspect * 1.4f, height * 1.4f, 1f);
                 _flash.SetActive(true);
                 MelonCoroutines.Start(FlickerRoutine(++_flashId));
             }
