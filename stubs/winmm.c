@@ -10,16 +10,9 @@
 #define MCIERR_FILE_NOT_FOUND 275
 #define MCIERR_DUPLICATE_ALIAS 289
 #define MCIERR_INVALID_FILE 296
-#define MCIERR_OUT_OF_MEMORY 264
 
-static char aliases[8][64];
-
-static int find(const char *alias)
-{
-    for (int i = 0; i < 8; i++)
-        if (aliases[i][0] && strcmp(aliases[i], alias) == 0) return i;
-    return -1;
-}
+/* The one alias that is open, as the mod opens one sound; empty when none is. */
+static char opened[64];
 
 /* A file opens only if it exists and starts as a RIFF/WAVE file. */
 static int open_wave(const char *path, const char *alias)
@@ -30,16 +23,15 @@ static int open_wave(const char *path, const char *alias)
     size_t n = fread(head, 1, sizeof head, f);
     fclose(f);
     if (n < 12 || memcmp(head, "RIFF", 4) != 0 || memcmp(head + 8, "WAVE", 4) != 0) return MCIERR_INVALID_FILE;
-    if (find(alias) >= 0) return MCIERR_DUPLICATE_ALIAS;
-    for (int i = 0; i < 8; i++)
-        if (!aliases[i][0]) { snprintf(aliases[i], sizeof aliases[i], "%s", alias); return 0; }
-    return MCIERR_OUT_OF_MEMORY;
+    if (opened[0]) return MCIERR_DUPLICATE_ALIAS;
+    snprintf(opened, sizeof opened, "%s", alias);
+    return 0;
 }
 
 int mciSendString(const char *command, char *ret, unsigned ret_len, void *callback)
 {
     char path[4096], alias[64];
-    int volume, slot;
+    int volume;
     (void)callback;
     if (ret && ret_len) ret[0] = 0;
     if (sscanf(command, "open \"%4095[^\"]\" type waveaudio alias %63s", path, alias) == 2)
@@ -52,8 +44,8 @@ int mciSendString(const char *command, char *ret, unsigned ret_len, void *callba
         sscanf(command, "play %63s from 0", alias) == 1 ||
         sscanf(command, "close %63s", alias) == 1)
     {
-        if ((slot = find(alias)) < 0) return MCIERR_INVALID_DEVICE_NAME;
-        if (strncmp(command, "close", 5) == 0) aliases[slot][0] = 0;
+        if (!opened[0] || strcmp(opened, alias) != 0) return MCIERR_INVALID_DEVICE_NAME;
+        if (strncmp(command, "close", 5) == 0) opened[0] = 0;
         fprintf(stderr, "winmm: %s\n", command);
         return 0;
     }
